@@ -522,7 +522,7 @@ namespace Brabelio.Setup {
                 };
                 // Cancelling the dialog, or getting an empty path back, keeps the previous
                 // directory unchanged.
-                if (dialog.ShowDialog() == DialogResult.OK && !string.IsNullOrEmpty(dialog.SelectedPath)) {
+                if (dialog.ShowDialog() == System.Windows.Forms.DialogResult.OK && !string.IsNullOrEmpty(dialog.SelectedPath)) {
                     _installDir = dialog.SelectedPath;
                     _pathBox.Text = _installDir;
                 }
