@@ -12,7 +12,7 @@ public static class EmbeddedPayload {
   /// </summary>
   public static bool IsCachePayloadValid(){try{long src=App7zSourceLength();if(src<0)return false;string cached=Path.Combine(CachePayloadDir(),"app.7z");if(!File.Exists(cached)||new FileInfo(cached).Length!=src)return false;return File.Exists(Path.Combine(CachePayloadDir(),".payload_ready"));}catch{return false;}}
   // 使用 %LOCALAPPDATA%，取不到时才退回 %TEMP%
-  public static string CacheRoot(){string la=Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);if(string.IsNullOrEmpty(la))la=Environment.GetEnvironmentVariable("LOCALAPPDATA")??Path.GetTempPath();return Path.Combine(la,"quaravo_cache");}
+  public static string CacheRoot(){string la=Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);if(string.IsNullOrEmpty(la))la=Environment.GetEnvironmentVariable("LOCALAPPDATA")??Path.GetTempPath();return Path.Combine(la,Constants.SetupCacheDirName);}
   public static string CacheAppAssetsDir(){return Path.Combine(CacheRoot(),"app","assets");}
   public static string CachePayloadDir(){return Path.Combine(CacheRoot(),"payload");}
   public static string ExternalApp7zPath(){return Path.Combine(PathRules.CurrentExeDir(),"app.7z");}

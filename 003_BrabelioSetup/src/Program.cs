@@ -67,7 +67,7 @@ public static class Program {
     try{
       int currentPid=Process.GetCurrentProcess().Id;
       // Skips itself; stops at the first other copy that has a main window.
-      foreach(var p in Process.GetProcessesByName(Path.GetFileNameWithoutExtension("quaravo.exe"))){
+      foreach(var p in Process.GetProcessesByName(Path.GetFileNameWithoutExtension(Constants.SetupExeName))){
         if(p.Id==currentPid)continue;
         var hwnd=p.MainWindowHandle;
         if(hwnd!=IntPtr.Zero){ShowWindow(hwnd,SW_RESTORE);SetForegroundWindow(hwnd);log.Log("已唤起已有安装器窗口 pid="+p.Id);return;}

@@ -15,9 +15,9 @@ namespace Brabelio.Common
                 throw new Exception("未找到更新包: " + zipPath);
             ShellFs.EnsureDir(destDir);
             string root = Path.GetFullPath(destDir);
-            // The trailing backslash stops a sibling such as "C:\app2" from passing a prefix check
+            // The trailing separator stops a sibling such as "C:\app2" from passing a prefix check
             // against "C:\app".
-            string rootSlash = root.EndsWith("\\") ? root : root + "\\";
+            string rootSlash = root.EndsWith(Path.DirectorySeparatorChar.ToString()) ? root : root + Path.DirectorySeparatorChar;
 
             using (FileStream fs = new FileStream(zipPath, FileMode.Open, FileAccess.Read, FileShare.Read))
             using (ZipArchive zip = new ZipArchive(fs, ZipArchiveMode.Read))
