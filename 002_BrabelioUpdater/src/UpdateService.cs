@@ -301,6 +301,7 @@ namespace Brabelio.Updater
                 {
                     // journal 已建立后异常：回滚到旧版
                     JournalEngine.Rollback(_journal, _oldDir, _installDir, _log);
+                    RelaunchOldApp();
                     WriteFailedRecord(ex.Message, _journal.Version);
                     FailAndExitWithRollback("更新失败，已自动恢复原版本并重新启动。\n错误信息：" + ex.Message);
                 }
