@@ -25,6 +25,19 @@ namespace Brabelio.Tests
         }
 
         [Fact]
+        public void Start_ReleasesEmbeddedArtworkAndPayloadWhereTheSetupLooks()
+        {
+            string output;
+            int pid;
+            Assert.Equal(0, UpdaterHost.RunChild(Path.Combine(FindUp("payload-setup"), "Brabelio.Tests.exe"), "--setup-start", out output, out pid));
+            Assert.Contains("@release True", output);
+            Assert.Equal("artwork", File.ReadAllText(Path.Combine(EmbeddedPayload.CacheAppAssetsDir(), "bg.png")).Trim());
+            Assert.Equal("test app archive", File.ReadAllText(PathRules.PayloadArchive()).Trim());
+            Assert.Equal("9.9.9", new SetupService(Log).ReadManifest().Version);
+            Assert.True(new SetupService(Log).IsPayloadReady());
+        }
+
+        [Fact]
         public void Install_PlacesPayloadRegistryEntryTaskAndLanguage()
         {
             string dir = Path.Combine(Root, "Program Files", "brabelio");

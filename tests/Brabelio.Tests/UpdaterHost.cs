@@ -12,9 +12,24 @@ namespace Brabelio.Tests
 {
     // 子进程入口：做更新器 Program.Main 做的事（不含窗口），把窗口收到的回调打印出来。
     // 用法：mono Brabelio.Tests.exe <stagingDir> [--cancel]
+    // 或 mono payload-setup/Brabelio.Tests.exe --setup-start：安装器启动时的素材与 payload 释放（内嵌测试 payload 的安装器）
     public static class UpdaterHost
     {
         public static void Main(string[] args)
+        {
+            if (args[0] == "--setup-start") SetupStart(); else Update(args);
+        }
+
+        static void SetupStart()
+        {
+            var log = new Brabelio.Common.FileLogger(Path.Combine(Path.GetTempPath(), "brabelio-setup-test.log"), true);
+            Brabelio.Setup.EmbeddedPayload.PrepareAssets(log);
+            Brabelio.Setup.EmbeddedPayload.BeginReleasePayload(log);
+            for (int i = 0; i < 100 && !Brabelio.Setup.EmbeddedPayload.IsCachePayloadValid() && Brabelio.Setup.EmbeddedPayload.ReleasePercent != -2; i++) Thread.Sleep(100);
+            Console.WriteLine("@release " + Brabelio.Setup.EmbeddedPayload.IsCachePayloadValid());
+        }
+
+        static void Update(string[] args)
         {
             bool cancel = args.Length > 1 && args[1] == "--cancel";
             var service = new UpdateService();
@@ -35,7 +50,12 @@ namespace Brabelio.Tests
         // 在子进程里跑一次更新；返回退出码，output 为其标准输出，pid 为子进程号
         public static int RunChild(string stagingDir, bool cancel, out string output, out int pid)
         {
-            var psi = new ProcessStartInfo("mono", "\"" + new Uri(typeof(UpdaterHost).Assembly.CodeBase).LocalPath + "\" \"" + stagingDir + "\"" + (cancel ? " --cancel" : ""))
+            return RunChild(new Uri(typeof(UpdaterHost).Assembly.CodeBase).LocalPath, "\"" + stagingDir + "\"" + (cancel ? " --cancel" : ""), out output, out pid);
+        }
+
+        public static int RunChild(string exe, string args, out string output, out int pid)
+        {
+            var psi = new ProcessStartInfo("mono", "\"" + exe + "\" " + args)
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
