@@ -9,12 +9,6 @@ namespace Brabelio.Tests
 {
     public class JournalEngineTests : TestEnv
     {
-        static string[] Tree(string dir)
-        {
-            return Directory.GetFileSystemEntries(dir, "*", SearchOption.AllDirectories)
-                .Select(p => p.Substring(dir.Length + 1) + (File.Exists(p) ? "=" + File.ReadAllText(p) : "/")).OrderBy(s => s).ToArray();
-        }
-
         [Fact]
         public void Rollback_AfterFailedStep_RestoresOldVersionFromOldDir()
         {

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using Brabelio.Common;
 using Xunit;
 
@@ -48,6 +49,13 @@ namespace Brabelio.Tests
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             File.WriteAllText(path, text);
             return path;
+        }
+
+        // 目录树快照：相对路径（文件带内容），排序后便于整体比较
+        public static string[] Tree(string dir)
+        {
+            return Directory.GetFileSystemEntries(dir, "*", SearchOption.AllDirectories)
+                .Select(p => p.Substring(dir.Length + 1) + (File.Exists(p) ? "=" + File.ReadAllText(p) : "/")).OrderBy(s => s).ToArray();
         }
 
         public static int Run(string file, string args)

@@ -38,12 +38,6 @@ namespace Brabelio.Tests
             base.Dispose();
         }
 
-        static string[] Tree(string dir)
-        {
-            return Directory.GetFileSystemEntries(dir, "*", SearchOption.AllDirectories)
-                .Select(p => p.Substring(dir.Length + 1) + (File.Exists(p) ? "=" + File.ReadAllText(p) : "/")).OrderBy(s => s).ToArray();
-        }
-
         static byte[] Zip(params string[] nameContent)
         {
             var ms = new MemoryStream();
