@@ -37,7 +37,7 @@ public static class EmbeddedPayload {
       ZipExtractor.Extract(staged,Path.Combine(extractTo,"assets"),null,log);
       if(log!=null)log.Log("素材已从嵌入资源释放: "+Path.Combine(extractTo,"assets"));
     }catch(Exception ex){ if(log!=null)log.Warn("素材释放失败（界面退化为矢量/纯色）: "+ex.Message); }
-    finally{ if(staged!=null){ try{File.Delete(staged);}catch{} } }
+    finally{ s.Dispose(); if(staged!=null){ try{File.Delete(staged);}catch{} } }
   }
 
   static readonly object ReleaseLock=new object();
@@ -101,20 +101,20 @@ public static class EmbeddedPayload {
   // app.7z 优先内置；否则与安装程序放一起的 app.7z
   static void WriteApp7z(string target,FileLogger log){
     Stream s=null; try { s=Open(ResApp7z); } catch {}
-    if(s!=null){ using(s){ WriteStream(s,target,log); } return; }
+    if(s!=null){ using(s){ WriteStream(s,target,log,true); } return; }
     string ext=ExternalApp7zPath();
     if(!File.Exists(ext))throw new Exception("安装数据缺失（app.7z 应与安装程序放在同一目录）: "+ext);
     // A file copy reports no progress, so percent jumps straight to 100.
     File.Copy(ext,target,true); _releasePercent=100;
     if(log!=null)log.Log("payload 已从外部文件复制: "+ext);
   }
-  static void WriteStream(Stream src,string target,FileLogger log){
+  static void WriteStream(Stream src,string target,FileLogger log,bool progress=false){
     long total=src.CanSeek?src.Length:0;
     using(var fs=new FileStream(target,FileMode.Create,FileAccess.Write,FileShare.None)){
       // Copies in 1 MB blocks.
       var buf=new byte[1048576];long copied=0;int n;
-      // Percent is set only when the length is known; for example 5 MB copied of 20 MB gives 25.
-      while((n=src.Read(buf,0,buf.Length))>0){fs.Write(buf,0,n);copied+=n;if(total>0)_releasePercent=(int)(copied*100/total);}
+      // Percent follows app.7z alone and is set only when the length is known; for example 5 MB copied of 20 MB gives 25.
+      while((n=src.Read(buf,0,buf.Length))>0){fs.Write(buf,0,n);copied+=n;if(progress&&total>0)_releasePercent=(int)(copied*100/total);}
     }
   }
 }

@@ -367,9 +367,14 @@ namespace Brabelio.Setup
             // was read, since manifest is then null.
             string appId = manifest != null && !string.IsNullOrEmpty(manifest.AppId) ? manifest.AppId : "com.brabelio.accelerator";
             string product = manifest != null && !string.IsNullOrEmpty(manifest.ProductName) ? manifest.ProductName : "归豆加速器";
-            RegistryStore.DeleteUninstallKey(appId);
-            ScheduledTask.DeleteAutoLaunch();
-            ShortcutHelper.RemoveDesktopShortcuts(product);
+            // An install registered in another folder keeps its uninstall entry, task and shortcuts.
+            InstallInfo ci = RegistryStore.ReadInstallInfo(appId);
+            if (ci == null || string.IsNullOrEmpty(ci.InstallDir) || PathRules.SamePath(ci.InstallDir, installDir))
+            {
+                RegistryStore.DeleteUninstallKey(appId);
+                ScheduledTask.DeleteAutoLaunch();
+                ShortcutHelper.RemoveDesktopShortcuts(product);
+            }
             try { if (!string.IsNullOrEmpty(installDir) && Directory.Exists(installDir)) ShellFs.RobustDeleteDir(installDir); }
             catch { }
             _log.Log("失败回滚完成（目录原本为空）");

@@ -724,7 +724,7 @@ namespace Brabelio.Setup {
                 CornerRadius = new CornerRadius(4),
                 BorderThickness = new Thickness(1),
                 BorderBrush = UiKit.BrushBrowseLine,
-                Background = UiKit.BrushPanelHover,
+                Background = UiKit.BrushPanel,
                 Child = _browseText
             };
             // This minimal template draws nothing but the content, so the Border supplies the
@@ -747,8 +747,8 @@ namespace Brabelio.Setup {
             };
             // With the default chrome removed, hover feedback comes only from swapping the body
             // brush.
-            body.MouseEnter += (a, b) => { body.Background = UiKit.BrushPanel; };
-            body.MouseLeave += (a, b) => { body.Background = UiKit.BrushPanelHover; };
+            body.MouseEnter += (a, b) => { body.Background = UiKit.BrushPanelHover; };
+            body.MouseLeave += (a, b) => { body.Background = UiKit.BrushPanel; };
             return btn;
         }
 

@@ -30,6 +30,7 @@ namespace Brabelio.Tests
             string output;
             int pid;
             Assert.Equal(0, UpdaterHost.RunChild(Path.Combine(FindUp("payload-setup"), "Brabelio.Tests.exe"), "--setup-start", out output, out pid));
+            Assert.Contains("@assets -1", output);
             Assert.Contains("@release True", output);
             Assert.Equal("artwork", File.ReadAllText(Path.Combine(EmbeddedPayload.CacheAppAssetsDir(), "bg.png")).Trim());
             Assert.Equal("test app archive", File.ReadAllText(PathRules.PayloadArchive()).Trim());
@@ -83,6 +84,12 @@ namespace Brabelio.Tests
             Assert.Contains("7za", Install(fresh, "cn", out done));
             Assert.False(Directory.Exists(fresh));
             Assert.False(ScheduledTask.Exists());
+            // With the product installed elsewhere, the failed install leaves that install's entry and task.
+            string other = Dir("other");
+            Assert.True(RegistryStore.WriteUninstallRegistry(other, svc.ReadManifest(), 2048, "cn") && ScheduledTask.CreateAutoLaunch(Path.Combine(other, "brabelio.exe")));
+            Assert.NotNull(Install(fresh, "cn", out done));
+            Assert.Equal(other, svc.DetectExisting().InstallDir);
+            Assert.True(ScheduledTask.Exists());
             Assert.NotNull(Install(used, "cn", out done));
             Assert.Equal("keep", File.ReadAllText(Path.Combine(used, "mine.txt")));
         }

@@ -24,6 +24,7 @@ namespace Brabelio.Tests
         {
             var log = new Brabelio.Common.FileLogger(Path.Combine(Path.GetTempPath(), "brabelio-setup-test.log"), true);
             Brabelio.Setup.EmbeddedPayload.PrepareAssets(log);
+            Console.WriteLine("@assets " + Brabelio.Setup.EmbeddedPayload.ReleasePercent);
             Brabelio.Setup.EmbeddedPayload.BeginReleasePayload(log);
             for (int i = 0; i < 100 && !Brabelio.Setup.EmbeddedPayload.IsCachePayloadValid() && Brabelio.Setup.EmbeddedPayload.ReleasePercent != -2; i++) Thread.Sleep(100);
             Console.WriteLine("@release " + Brabelio.Setup.EmbeddedPayload.IsCachePayloadValid());
