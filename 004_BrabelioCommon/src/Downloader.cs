@@ -154,7 +154,9 @@ namespace Brabelio.Common
                         req.ReadWriteTimeout = Constants.HttpTimeoutMs;
                         req.UserAgent = "Brabelio-Updater/1.0";
                         if (resumeFrom > 0) req.AddRange(resumeFrom);
-                        resp = (HttpWebResponse)req.GetResponse();
+                        // 416 arrives as a WebException; it is taken as the response so the reset below runs.
+                        try { resp = (HttpWebResponse)req.GetResponse(); }
+                        catch (WebException wex) when (resumeFrom > 0 && wex.Response is HttpWebResponse && (int)((HttpWebResponse)wex.Response).StatusCode == 416) { resp = (HttpWebResponse)wex.Response; }
                         int rc = (int)resp.StatusCode;
                         if (rc < 300 || rc >= 400) break; // 非重定向，进入正文读取
                         string loc = resp.Headers["Location"];

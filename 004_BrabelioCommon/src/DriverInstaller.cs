@@ -15,7 +15,10 @@ namespace Brabelio.Common
 
         private static string FindDevcon(string cppRoot)
         {
-            foreach (string arch in new string[] { "64bit", "arm64", "32bit" })
+            // 本机架构的目录优先，其余按原顺序兜底
+            var os = System.Runtime.InteropServices.RuntimeInformation.OSArchitecture;
+            string own = os == System.Runtime.InteropServices.Architecture.Arm64 ? "arm64" : os == System.Runtime.InteropServices.Architecture.X64 ? "64bit" : "32bit";
+            foreach (string arch in new string[] { own, "64bit", "arm64", "32bit" })
             {
                 string p = Path.Combine(cppRoot, "mode3", "win10", arch, "devcon.exe");
                 if (File.Exists(p)) return p;

@@ -100,10 +100,13 @@ namespace Brabelio.Common
                 using (var p = Process.Start(psi))
                 {
                     if (p == null) return -1;
+                    System.Threading.Tasks.Task<string> so = null, se = null;
                     if (captureOutput)
                     {
-                        stdout = p.StandardOutput.ReadToEnd();
-                        stderr = p.StandardError.ReadToEnd();
+                        // Both pipes are read in the background, so a full stderr pipe or a child
+                        // that never exits still reaches the timeout below.
+                        so = p.StandardOutput.ReadToEndAsync();
+                        se = p.StandardError.ReadToEndAsync();
                     }
 
                     if (!p.WaitForExit(timeoutMs))
@@ -113,6 +116,7 @@ namespace Brabelio.Common
                         try { p.Kill(); } catch { }
                         return -1;
                     }
+                    if (captureOutput) { stdout = so.Result; stderr = se.Result; }
                     return p.ExitCode;
                 }
             }

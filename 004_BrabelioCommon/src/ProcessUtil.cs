@@ -202,7 +202,8 @@ namespace Brabelio.Common
                     psi.UseShellExecute = false;
                     psi.CreateNoWindow = true;
                 }
-                return Process.Start(psi) != null;
+                // Disposing only closes this handle; the started program keeps running.
+                using (var p = Process.Start(psi)) return p != null;
             }
             catch { return false; }
         }

@@ -57,10 +57,11 @@ namespace Brabelio.Common
                     if (e.Data == null) return;
                     lock (gate)
                     {
-                        // The tail is capped at about 4000 chars; later lines are dropped once the
-                        // cap is reached.
-                        if (outputTail.Length < 4000)
-                            outputTail.AppendLine(e.Data.TrimEnd());
+                        // Only the last 4000 chars are kept, so the final error lines survive
+                        // lengthy output.
+                        outputTail.AppendLine(e.Data.TrimEnd());
+                        if (outputTail.Length > 4000)
+                            outputTail.Remove(0, outputTail.Length - 4000);
                     }
                     if (onPercent == null) return;
                     var matches = PercentRegex.Matches(e.Data);

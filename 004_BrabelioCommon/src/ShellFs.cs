@@ -130,8 +130,8 @@ namespace Brabelio.Common
                 }
                 else if (Directory.Exists(e))
                 {
-                    // 普通子目录：递归删
-                    try { Directory.Delete(e, true); } catch { }
+                    // 普通子目录：递归删（里面的文件同样走去属性重试）
+                    RobustDeleteDir(e);
                 }
                 else
                 {

@@ -71,6 +71,14 @@ namespace Brabelio.Tests
         }
 
         [Fact]
+        public void ProcessRunner_RunCapture_KillsAChildPastItsTimeout()
+        {
+            var watch = System.Diagnostics.Stopwatch.StartNew();
+            Assert.Null(ProcessRunner.RunCapture("sleep", new[] { "5" }, 500));
+            Assert.True(watch.ElapsedMilliseconds < 4000);
+        }
+
+        [Fact]
         public void UpdateTask_Load_ReadsCamelCaseKeysAndChainSteps()
         {
             string p = Write(Path.Combine(Root, "update-task.json"),

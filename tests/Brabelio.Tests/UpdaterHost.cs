@@ -115,6 +115,7 @@ namespace Brabelio.Tests
                     if (range != null && range.StartsWith("bytes="))
                     {
                         from = int.Parse(range.Substring(6).TrimEnd('-'));
+                        if (from >= body.Length) { ctx.Response.StatusCode = 416; ctx.Response.Close(); continue; }
                         ctx.Response.StatusCode = 206;
                         ctx.Response.AddHeader("Content-Range", "bytes " + from + "-" + (body.Length - 1) + "/" + body.Length);
                     }

@@ -192,6 +192,8 @@ namespace Brabelio.Tests
 
             byte[] diff = DiffZip("2.0", new[] { "res/new.txt", "added" }, new[] { "brabelio.exe", "new-exe" }, new[] { "old.txt", "res/gone.txt" });
             WriteTask(new Dictionary<string, object> { { "mode", "diff" }, { "diffUrl", Serve("diff.zip", diff) }, { "diffMd5", Md5(diff) } });
+            // A leftover part as long as the package gets 416; the part is reset and the retry downloads it whole.
+            File.WriteAllBytes(Path.Combine(_staging, Constants.DownloadDiffPartName), diff);
             Assert.Equal(0, RunUpdate(out output));
             Assert.Equal(new[] { "brabelio.exe=new-exe", "res/", "res/a.txt=old-a", "res/new.txt=added" }, Tree(_install));
         }

@@ -85,8 +85,9 @@ namespace Brabelio.Common.Ui
         // 改根容器圆角
         public void SetCornerRadius(double radius)
         {
-            // Only the border changes here; the clip set in the constructor stays at radius 20.
+            // The clip follows the border so background and content keep the same corners.
             _root.CornerRadius = new CornerRadius(radius);
+            _root.Clip = new RectangleGeometry(new Rect(0, 0, Width, Height), radius, radius);
         }
     }
 }

@@ -671,7 +671,7 @@ namespace Brabelio.Common.Ui
                 BitmapMetadata metadata = frame.Metadata as BitmapMetadata;
                 if (metadata != null)
                 {
-                    object value = metadata.GetQuery("/grctlext/FrameDelay");
+                    object value = metadata.GetQuery("/grctlext/Delay");
                     if (value != null)
                     {
                         int delay = Convert.ToInt32(value);
