@@ -334,6 +334,7 @@ namespace Brabelio.Updater
                 // 每跳下载区间占总进度 0-50%（与单跳 diff 一致）
                 long total = 0;
                 int lastPercent = -1;
+                _phase = UpdatePhase.Downloading;   // 上一跳解压后回到下载阶段，关窗仍可取消
                 DownloadOutcome outcome = Downloader.DownloadWithRetry(stp.DiffUrl, dlTarget, dlPart, 0, stp.DiffMd5,
                     (received, size) =>
                     {

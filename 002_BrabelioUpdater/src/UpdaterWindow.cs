@@ -33,6 +33,9 @@ namespace Brabelio.Updater
         // 失败卡当前 message（切语言时据此重建失败卡）
         private string _lastFailedMessage;
 
+        // 按钮已向服务确认并通知过关闭：OnClosing 不再重复询问/通知
+        private bool _closeConfirmed;
+
         public UpdaterWindow(UpdateService service, FileLogger log)
             : base(Lang.T("windowTitle"), 800, 503, false)
         {
@@ -323,6 +326,7 @@ namespace Brabelio.Updater
                 // The service is notified before Close(), so it learns of the close even if
                 // Close() throws and the exception is swallowed.
                 _service.NotifyWindowClosed();
+                _closeConfirmed = true;
                 try { Close(); } catch { }
             };
             stack.Children.Add(closeBtn);
@@ -369,7 +373,8 @@ namespace Brabelio.Updater
         private void OnClosing(object sender, CancelEventArgs e)
         {
             // Closing also fires for Alt+F4 and for Close(). Cancelling it here enforces the
-            // service's rule on every close path, not just the button.
+            // service's rule on every close path; a button that already asked is not asked again.
+            if (_closeConfirmed) return;
             if (!_service.HandleCloseRequest())
             {
                 e.Cancel = true;
@@ -390,6 +395,7 @@ namespace Brabelio.Updater
                 return;
             }
             _service.NotifyWindowClosed();
+            _closeConfirmed = true;
             try { Close(); } catch { }
         }
 
