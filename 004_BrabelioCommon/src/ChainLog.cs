@@ -10,7 +10,7 @@ namespace Brabelio.Common
 
         public static string ResolveFromStaging(string stagingDir)
         {
-            return Path.Combine(stagingDir, "update-chain.log");
+            return Path.Combine(stagingDir, Constants.UpdaterLogFile);
         }
 
         public static void ArchiveOld(string chainLogPath)

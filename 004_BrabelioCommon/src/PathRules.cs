@@ -62,7 +62,7 @@ namespace Brabelio.Common
             }
             // If both lookups are empty, the result is the relative path "brabelio", resolved
             // against the working directory.
-            return Path.Combine(appdata, "brabelio");
+            return Path.Combine(appdata, Constants.MainAppUserDataName);
         }
 
         /// <summary>主程序业务 KV 存储文件路径。</summary>
@@ -78,7 +78,7 @@ namespace Brabelio.Common
         {
             // Staging lives under user data rather than the install dir, so replacing the install
             // dir does not remove downloads.
-            return Path.Combine(MainAppUserDataDir(), "update-staging");
+            return Path.Combine(MainAppUserDataDir(), Constants.StagingDirName);
         }
 
         /// <summary>
@@ -86,7 +86,7 @@ namespace Brabelio.Common
         /// </summary>
         public static string LegacyStagingDir(string installDir)
         {
-            return Path.Combine(installDir, ".update-staging");
+            return Path.Combine(installDir, Constants.LegacyStagingDirName);
         }
 
         /// <summary>payload 目录：优先本地缓存，其次 exe 同级的 ../payload/，最后 resources\payload。</summary>
@@ -104,32 +104,32 @@ namespace Brabelio.Common
                 }
                 if (!string.IsNullOrEmpty(local))
                 {
-                    string probe = Path.Combine(local, "brabelio_setup_cache", "payload");
+                    string probe = Path.Combine(local, Constants.SetupCacheDirName, Constants.PayloadDirName);
                     if (Directory.Exists(probe)) return probe;
                 }
             }
             catch { }
             // GetFullPath resolves the ".." so the returned path has no relative segments.
-            string primary = Path.GetFullPath(Path.Combine(CurrentExeDir(), "..", "payload"));
+            string primary = Path.GetFullPath(Path.Combine(CurrentExeDir(), "..", Constants.PayloadDirName));
             if (Directory.Exists(primary)) return primary;
             // The last option is returned even if it does not exist; callers find out only when
             // they open a file in it.
-            return Path.Combine(CurrentExeDir(), "resources", "payload");
+            return Path.Combine(CurrentExeDir(), "resources", Constants.PayloadDirName);
         }
 
         public static string PayloadArchive()
         {
-            return Path.Combine(PayloadDir(), "app.7z");
+            return Path.Combine(PayloadDir(), Constants.PayloadArchiveName);
         }
 
         public static string PayloadManifest()
         {
-            return Path.Combine(PayloadDir(), "payload-manifest.json");
+            return Path.Combine(PayloadDir(), Constants.PayloadManifestFile);
         }
 
         public static string PayloadReadyFile()
         {
-            return Path.Combine(PayloadDir(), ".payload_ready");
+            return Path.Combine(PayloadDir(), Constants.PayloadReadyFile);
         }
 
         /// <summary>
@@ -139,19 +139,19 @@ namespace Brabelio.Common
         {
             // A 7za.exe shipped with the payload takes precedence over the one next to the running
             // exe.
-            string inPayload = Path.Combine(PayloadDir(), "7za.exe");
+            string inPayload = Path.Combine(PayloadDir(), Constants.SevenZipExeName);
             if (File.Exists(inPayload)) return inPayload;
-            return Path.Combine(CurrentExeDir(), "7za.exe");
+            return Path.Combine(CurrentExeDir(), Constants.SevenZipExeName);
         }
 
         public static string UpdaterExeIn(string installDir)
         {
-            return Path.Combine(installDir, "brabelio_updater.exe");
+            return Path.Combine(installDir, Constants.UpdaterExeName);
         }
 
         public static string UninstallExeIn(string installDir)
         {
-            return Path.Combine(installDir, "brabelio_uninstall.exe");
+            return Path.Combine(installDir, Constants.UninstallExeName);
         }
 
         /// <summary>比 InvariantCultureIgnoreCase 的 Equals 更鲁棒：统一分隔符、去尾斜线。</summary>

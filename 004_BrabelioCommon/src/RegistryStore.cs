@@ -14,8 +14,8 @@ namespace Brabelio.Common
         {
             // A null or empty appId maps to the default key name, so readers and writers agree on
             // it.
-            if (string.IsNullOrEmpty(appId)) appId = "com.brabelio.accelerator";
-            return @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\" + appId;
+            if (string.IsNullOrEmpty(appId)) appId = Constants.DefaultAppId;
+            return Constants.UninstallRegSubKey + appId;
         }
 
         /// <summary>以 64 位视图打开 HKLM 卸载项，失败返回 null。</summary>
@@ -53,7 +53,7 @@ namespace Brabelio.Common
                     info.Version = ver;
                     // A missing value or a value of the wrong type becomes "".
                     info.InstallDir = k.GetValue("InstallLocation") as string ?? "";
-                    info.Lang = k.GetValue("InstallerLang") as string ?? "";
+                    info.Lang = k.GetValue(Constants.InstallerLangValueName) as string ?? "";
                     info.ExePath = k.GetValue("DisplayIcon") as string ?? "";
                     return info;
                 }
@@ -98,7 +98,7 @@ namespace Brabelio.Common
                         key.SetValue("NoModify", 1, RegistryValueKind.DWord);
                         key.SetValue("NoRepair", 1, RegistryValueKind.DWord);
                         // An empty language is stored as "cn".
-                        key.SetValue("InstallerLang", string.IsNullOrEmpty(lang) ? "cn" : lang, RegistryValueKind.String);
+                        key.SetValue(Constants.InstallerLangValueName, string.IsNullOrEmpty(lang) ? "cn" : lang, RegistryValueKind.String);
                         key.SetValue("UninstallString", uninstallString, RegistryValueKind.String);
                         return true;
                     }

@@ -13,7 +13,7 @@ namespace Brabelio.Common
             // /rl HIGHEST runs the task elevated at logon. /f overwrites an existing task with the
             // same name.
             string[] args = new[] {
-                "/create", "/tn", "brabelio_auto_launch",
+                "/create", "/tn", Constants.AutoLaunchTaskName,
                 "/tr", "\"" + exePath + "\"",
                 "/sc", "onlogon", "/rl", "HIGHEST", "/f"
             };
@@ -22,16 +22,16 @@ namespace Brabelio.Common
 
         public static bool DeleteAutoLaunch()
         {
-            return ProcessRunner.RunOk("schtasks", new[] { "/delete", "/tn", "brabelio_auto_launch", "/f" }, 20000);
+            return ProcessRunner.RunOk("schtasks", new[] { "/delete", "/tn", Constants.AutoLaunchTaskName, "/f" }, 20000);
         }
 
         public static bool Exists()
         {
-            string so = ProcessRunner.RunCapture("schtasks", new[] { "/query", "/tn", "brabelio_auto_launch" }, 15000);
+            string so = ProcessRunner.RunCapture("schtasks", new[] { "/query", "/tn", Constants.AutoLaunchTaskName }, 15000);
             // A failed query (non-existent task) yields null; success is confirmed by the task
             // name appearing in the output.
             if (string.IsNullOrEmpty(so)) return false;
-            return so.IndexOf("brabelio_auto_launch", System.StringComparison.OrdinalIgnoreCase) >= 0;
+            return so.IndexOf(Constants.AutoLaunchTaskName, System.StringComparison.OrdinalIgnoreCase) >= 0;
         }
     }
 }

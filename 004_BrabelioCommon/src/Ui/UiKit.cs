@@ -318,7 +318,7 @@ namespace Brabelio.Common.Ui
                     string localAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
                     if (!string.IsNullOrEmpty(localAppData))
                     {
-                        cacheAppAssetsDir = Path.Combine(localAppData, "brabelio_setup_cache", "app", "assets");
+                        cacheAppAssetsDir = Path.Combine(localAppData, Constants.SetupCacheDirName, Constants.SetupCacheAppDirName, "assets");
                     }
                 }
                 catch
