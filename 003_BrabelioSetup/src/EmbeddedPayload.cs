@@ -10,12 +10,12 @@ public static class EmbeddedPayload {
   /// The cache counts as valid only when cached app.7z has exactly the source length and the ready
   /// marker exists; any exception reads as invalid, so a half-written cache is always rebuilt.
   /// </summary>
-  public static bool IsCachePayloadValid(){try{long src=App7zSourceLength();if(src<0)return false;string cached=Path.Combine(CachePayloadDir(),"app.7z");if(!File.Exists(cached)||new FileInfo(cached).Length!=src)return false;return File.Exists(Path.Combine(CachePayloadDir(),".payload_ready"));}catch{return false;}}
+  public static bool IsCachePayloadValid(){try{long src=App7zSourceLength();if(src<0)return false;string cached=Path.Combine(CachePayloadDir(),Constants.PayloadArchiveName);if(!File.Exists(cached)||new FileInfo(cached).Length!=src)return false;return File.Exists(Path.Combine(CachePayloadDir(),Constants.PayloadReadyFile));}catch{return false;}}
   // 使用 %LOCALAPPDATA%，取不到时才退回 %TEMP%
   public static string CacheRoot(){string la=Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);if(string.IsNullOrEmpty(la))la=Environment.GetEnvironmentVariable("LOCALAPPDATA")??Path.GetTempPath();return Path.Combine(la,Constants.SetupCacheDirName);}
-  public static string CacheAppAssetsDir(){return Path.Combine(CacheRoot(),"app","assets");}
-  public static string CachePayloadDir(){return Path.Combine(CacheRoot(),"payload");}
-  public static string ExternalApp7zPath(){return Path.Combine(PathRules.CurrentExeDir(),"app.7z");}
+  public static string CacheAppAssetsDir(){return Path.Combine(CacheRoot(),Constants.SetupCacheAppDirName,"assets");}
+  public static string CachePayloadDir(){return Path.Combine(CacheRoot(),Constants.PayloadDirName);}
+  public static string ExternalApp7zPath(){return Path.Combine(PathRules.CurrentExeDir(),Constants.PayloadArchiveName);}
   // 安装数据来源是否可用（资源内置 或 安装程序旁放的 app.7z）
   public static bool HasPayloadSource(){
     try { using(Stream s=Open(ResApp7z)){ if(s!=null) return true; } } catch {}
@@ -30,7 +30,7 @@ public static class EmbeddedPayload {
     if(s==null)return;
     string staged=null;
     try{
-      string extractTo=Path.Combine(CacheRoot(),"app");
+      string extractTo=Path.Combine(CacheRoot(),Constants.SetupCacheAppDirName);
       ShellFs.EnsureDir(extractTo);
       staged=Path.Combine(extractTo,"assets.zip");
       WriteStream(s,staged,null);
@@ -72,14 +72,14 @@ public static class EmbeddedPayload {
         // payload files never mix.
         if(Directory.Exists(dst)&&Directory.GetFileSystemEntries(dst).Length>0)throw new Exception("缓存 payload 目录清理失败（有文件被占用），拒绝覆盖写");
         ShellFs.EnsureDir(dst);
-        WriteResource(ResManifest,Path.Combine(dst,"payload-manifest.json"),log);
-        WriteApp7z(Path.Combine(dst,"app.7z"),log);
-        WriteResource(ResSevenZip,Path.Combine(dst,"7za.exe"),log);
+        WriteResource(ResManifest,Path.Combine(dst,Constants.PayloadManifestFile),log);
+        WriteApp7z(Path.Combine(dst,Constants.PayloadArchiveName),log);
+        WriteResource(ResSevenZip,Path.Combine(dst,Constants.SevenZipExeName),log);
         // The length check runs after all three writes, and the ready marker is written only if it
         // passes, so the marker implies a complete app.7z.
-        long expected=App7zSourceLength();long actual=new FileInfo(Path.Combine(dst,"app.7z")).Length;
+        long expected=App7zSourceLength();long actual=new FileInfo(Path.Combine(dst,Constants.PayloadArchiveName)).Length;
         if(expected<0||actual!=expected)throw new Exception("app.7z 释放不完整（预期 "+expected+"B / 实际 "+actual+"B）");
-        File.WriteAllText(Path.Combine(dst,".payload_ready"),"ready");
+        File.WriteAllText(Path.Combine(dst,Constants.PayloadReadyFile),SevenZip.PayloadReadyContent);
         _releasePercent=100;
         if(log!=null)log.Ok("payload 已从嵌入资源释放: "+dst+" app.7z="+actual+"B");
         return true;
@@ -88,7 +88,7 @@ public static class EmbeddedPayload {
         _releasePercent=-2;
         // Removing the marker on failure keeps IsCachePayloadValid false until a later release
         // succeeds.
-        try{File.Delete(Path.Combine(CachePayloadDir(),".payload_ready"));}catch{}
+        try{File.Delete(Path.Combine(CachePayloadDir(),Constants.PayloadReadyFile));}catch{}
         if(log!=null)log.Error("payload 释放失败: "+ex.Message);
         return false;
       }

@@ -43,7 +43,7 @@ public static class Program {
           File.WriteAllText(Path.Combine(root,"cleanup-"+Process.GetCurrentProcess().Id+".tok"),Process.GetCurrentProcess().Id.ToString());
         }catch(Exception ex){log.Warn("清理令牌接管失败（无害）: "+ex.Message);}
         try{
-          string appCache=Path.Combine(EmbeddedPayload.CacheRoot(),"app");
+          string appCache=Path.Combine(EmbeddedPayload.CacheRoot(),Constants.SetupCacheAppDirName);
           // The app cache is cleared before PrepareAssets, so artwork always comes fresh from this
           // installer.
           if(Directory.Exists(appCache)){ShellFs.RobustDeleteDir(appCache);log.Log("已清理缓存 app 目录");}
@@ -83,7 +83,7 @@ public static class Program {
   static void ScheduleCacheCleanup(FileLogger log){
     try{
       string cacheRoot=EmbeddedPayload.CacheRoot();
-      bool hasCache=Directory.Exists(Path.Combine(cacheRoot,"payload"))||Directory.Exists(Path.Combine(cacheRoot,"app"));
+      bool hasCache=Directory.Exists(Path.Combine(cacheRoot,Constants.PayloadDirName))||Directory.Exists(Path.Combine(cacheRoot,Constants.SetupCacheAppDirName));
       // Nothing to delete means no cleanup process.
       if(!hasCache)return;
       // 令牌文件路径供子进程探测

@@ -25,8 +25,8 @@ namespace Brabelio.Setup
         {
             if (EmbeddedPayload.HasPayloadSource()) return true;
             string exeDir = PathRules.CurrentExeDir();
-            if (Directory.Exists(Path.GetFullPath(Path.Combine(exeDir, "..", "payload")))) return true;
-            if (Directory.Exists(Path.Combine(exeDir, "resources", "payload"))) return true;
+            if (Directory.Exists(Path.GetFullPath(Path.Combine(exeDir, "..", Constants.PayloadDirName)))) return true;
+            if (Directory.Exists(Path.Combine(exeDir, "resources", Constants.PayloadDirName))) return true;
             return File.Exists(PathRules.PayloadManifest());
         }
 
@@ -35,24 +35,24 @@ namespace Brabelio.Setup
         {
             string payload = PathRules.PayloadDir();
             // The .payload_ready marker takes precedence over every other check.
-            if (File.Exists(Path.Combine(payload, ".payload_ready"))) return true;
+            if (File.Exists(Path.Combine(payload, Constants.PayloadReadyFile))) return true;
             // If an app directory sits beside the payload cache and there is no ready marker, the
             // cache is treated as not ready, even when the manifest file exists.
-            if (Directory.Exists(Path.Combine(Path.GetFullPath(Path.Combine(payload, "..")), "app"))) return false;
-            return File.Exists(Path.Combine(payload, "payload-manifest.json"));
+            if (Directory.Exists(Path.Combine(Path.GetFullPath(Path.Combine(payload, "..")), Constants.SetupCacheAppDirName))) return false;
+            return File.Exists(Path.Combine(payload, Constants.PayloadManifestFile));
         }
 
         // 等待缓存 payload 就绪：每 250ms 检查一次，最多 60s，超时报错
         public void WaitForPayloadReady()
         {
-            DateTime deadline = DateTime.UtcNow.AddMilliseconds(60000);
+            DateTime deadline = DateTime.UtcNow.AddMilliseconds(Constants.PayloadWaitTimeoutMs);
             while (true)
             {
                 if (IsPayloadReady()) return;
                 // The deadline is checked after a readiness test, so a payload that becomes ready
                 // just at the timeout is still accepted.
                 if (DateTime.UtcNow > deadline) throw new Exception(Lang.T("payloadTimeout"));
-                Thread.Sleep(250);
+                Thread.Sleep(Constants.PayloadPollIntervalMs);
             }
         }
 
@@ -66,7 +66,7 @@ namespace Brabelio.Setup
         // 已安装检测（供安装器界面的「已安装 ……（本机 x）」展示）
         public InstallInfo DetectExisting()
         {
-            return RegistryStore.ReadInstallInfo("com.brabelio.accelerator");
+            return RegistryStore.ReadInstallInfo(Constants.DefaultAppId);
         }
 
         public string MainExeName()
@@ -74,7 +74,7 @@ namespace Brabelio.Setup
             // The manifest name is used once ReadManifest has run; before that, the default
             // executable name applies.
             if (_manifest != null && !string.IsNullOrEmpty(_manifest.ExeName)) return _manifest.ExeName;
-            return "brabelio.exe";
+            return Constants.MainAppExeNameFallback;
         }
 
         public bool IsAppRunning()
@@ -88,7 +88,7 @@ namespace Brabelio.Setup
         public bool CloseRunningSetupApps()
         {
             string mainExe = MainExeName();
-            string[] targets = new string[] { mainExe, "brabelio_updater.exe", "brabelio_uninstall.exe" };
+            string[] targets = new string[] { mainExe, Constants.UpdaterExeName, Constants.UninstallExeName };
             bool hadRunning = false;
             foreach (string exe in targets)
             {
@@ -313,7 +313,7 @@ namespace Brabelio.Setup
                 _log.Log("解压完成，安装内容 " + (installSize / 1048576L).ToString() + " MB");
 
                 // 解压产物抽查：brabelio_uninstall.exe 存在则记录其大小
-                string unPart = Path.Combine(installDir, "brabelio_uninstall.exe");
+                string unPart = Path.Combine(installDir, Constants.UninstallExeName);
                 if (File.Exists(unPart)) _log.Log("解压产物抽查: brabelio_uninstall.exe=" + new FileInfo(unPart).Length + "B");
 
                 // 驱动预装：失败仅告警不阻断安装
@@ -365,8 +365,8 @@ namespace Brabelio.Setup
             if (!dirWasEmpty) return;
             // The fallbacks keep the rollback usable when the failure happened before the manifest
             // was read, since manifest is then null.
-            string appId = manifest != null && !string.IsNullOrEmpty(manifest.AppId) ? manifest.AppId : "com.brabelio.accelerator";
-            string product = manifest != null && !string.IsNullOrEmpty(manifest.ProductName) ? manifest.ProductName : "归豆加速器";
+            string appId = manifest != null && !string.IsNullOrEmpty(manifest.AppId) ? manifest.AppId : Constants.DefaultAppId;
+            string product = manifest != null && !string.IsNullOrEmpty(manifest.ProductName) ? manifest.ProductName : Constants.ProductName;
             // An install registered in another folder keeps its uninstall entry, task and shortcuts.
             InstallInfo ci = RegistryStore.ReadInstallInfo(appId);
             if (ci == null || string.IsNullOrEmpty(ci.InstallDir) || PathRules.SamePath(ci.InstallDir, installDir))
