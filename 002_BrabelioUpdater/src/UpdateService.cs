@@ -32,9 +32,9 @@ namespace Brabelio.Updater
 
         private string ResolveSevenZipPath()
         {
-            string local = Path.Combine(AppContext.BaseDirectory, "7za.exe");
+            string local = Path.Combine(AppContext.BaseDirectory, Constants.SevenZipExeName);
             if (File.Exists(local)) return local;
-            return Path.Combine(_installDir, "7za.exe");
+            return Path.Combine(_installDir, Constants.SevenZipExeName);
         }
 
         public bool AllowClose { get { return _allowClose; } }
@@ -60,7 +60,7 @@ namespace Brabelio.Updater
             _log = new FileLogger(ChainLog.ResolveFromStaging(stagingDir), true, "[更新器] ");
             _log.Log("更新器启动: staging=" + stagingDir + " self=" + PathRules.CurrentExePath());
 
-            string taskFile = Path.Combine(stagingDir, "update-task.json");
+            string taskFile = Path.Combine(stagingDir, Constants.TaskFile);
             _task = UpdateTask.Load(taskFile);
             if (_task == null)
             {
@@ -75,7 +75,7 @@ namespace Brabelio.Updater
             // ===== 步骤 1：旧主进程退出前必须先写存活标记 =====
             try
             {
-                ReadyInfo.Write(Path.Combine(stagingDir, ".apply-ready"), ProcessUtil.CurrentPid(),
+                ReadyInfo.Write(Path.Combine(stagingDir, Constants.ReadyFile), ProcessUtil.CurrentPid(),
                                 PathRules.CurrentExePath());
                 _log.Ok("已写 .apply-ready 存活标记（旧主程序可安全退出）");
             }
@@ -94,7 +94,7 @@ namespace Brabelio.Updater
             if (_task.ParentPid > 0)
             {
                 _log.Log("等待旧主进程 " + _task.ParentPid + " 退出（最长 60s）...");
-                if (!ProcessUtil.WaitPidExit(_task.ParentPid, 60000, 500))
+                if (!ProcessUtil.WaitPidExit(_task.ParentPid, Constants.ParentWaitTimeoutMs, Constants.ParentPollIntervalMs))
                 {
                     _parentExited = false;
                     FailAndExit("parent-wait", Lang.T("parentNotExit"));
@@ -106,8 +106,8 @@ namespace Brabelio.Updater
 
                 // 旧主进程退出（文件锁释放）后再显示进度窗口
                 if (ShowWindow != null) ShowWindow();
-                _log.Log("等待句柄释放缓冲 " + 1500 + "ms...");
-                Thread.Sleep(1500);
+                _log.Log("等待句柄释放缓冲 " + Constants.HandleGraceMs + "ms...");
+                Thread.Sleep(Constants.HandleGraceMs);
             }
             else
             {
@@ -120,7 +120,7 @@ namespace Brabelio.Updater
             // ===== 步骤 3：全量包空间预检（diff/chain 跳过）=====
             bool isDiff = string.Equals(_task.Mode, "diff", StringComparison.OrdinalIgnoreCase);
             bool isChain = string.Equals(_task.Mode, "chain", StringComparison.OrdinalIgnoreCase);
-            if (!isDiff && !isChain && _task.Size > 0 && ShellFs.GetFreeBytes(_stagingDir) < (long)(_task.Size * 2.2))
+            if (!isDiff && !isChain && _task.Size > 0 && ShellFs.GetFreeBytes(_stagingDir) < (long)(_task.Size * Constants.DownloadDiskFactor))
             {
                 FailAndExit("disk", Lang.T("insufficientDisk"));
                 return;
@@ -149,22 +149,22 @@ namespace Brabelio.Updater
                 int dlMax; // 下载段占总进度的上限
                 if (isDiff)
                 {
-                    dlTarget = Path.Combine(_stagingDir, "download-diff.zip");
-                    dlPart = Path.Combine(_stagingDir, "download-diff.zip.part");
+                    dlTarget = Path.Combine(_stagingDir, Constants.DownloadDiffName);
+                    dlPart = Path.Combine(_stagingDir, Constants.DownloadDiffPartName);
                     dlUrl = _task.DiffUrl;
                     dlMd5 = _task.DiffMd5;
                     dlSize = 0;          // diff 无独立大小；以 MD5 校验为准
-                    dlMax = 50;
+                    dlMax = Constants.ProgressDiffDownloadMax;
                 }
                 else
                 {
                     FullUse7z = (_task.Url ?? "").EndsWith(".7z", StringComparison.OrdinalIgnoreCase);
-                    dlTarget = Path.Combine(_stagingDir, FullUse7z ? "download.7z" : "download.zip");
-                    dlPart = Path.Combine(_stagingDir, FullUse7z ? "download.7z.part" : "download.zip.part");
+                    dlTarget = Path.Combine(_stagingDir, FullUse7z ? Constants.Download7zName : Constants.DownloadZipName);
+                    dlPart = Path.Combine(_stagingDir, FullUse7z ? Constants.Download7zPartName : Constants.DownloadPartName);
                     dlUrl = _task.Url;
                     dlMd5 = _task.Md5;
                     dlSize = _task.Size;
-                    dlMax = 60;
+                    dlMax = Constants.ProgressDownloadMax;
                 }
                 if (FullUse7z && !File.Exists(ResolveSevenZipPath()))
                 {
@@ -205,16 +205,16 @@ namespace Brabelio.Updater
                 if (isDiff)
                 {
                     // ===== diff 组装：解压 diff 包 → 基底(当前版精确文件) + 增量覆盖/删除 → app-<ts> =====
-                    string diffUnz = Path.Combine(_stagingDir, "diff-" + ReadyInfo.NowMs());
+                    string diffUnz = Path.Combine(_stagingDir, Constants.DiffUnpackDirPrefix + "-" + ReadyInfo.NowMs());
                     _phase = UpdatePhase.Extracting;
-                    Report("updating", 50, Lang.T("extracting"), false);
+                    Report("updating", Constants.ProgressDiffExtractStart, Lang.T("extracting"), false);
                     try
                     {
                         int lastExtractPercent = -1;
                         ZipExtractor.Extract(dlTarget, diffUnz, (done, size) =>
                         {
-                            int p = size > 0 ? 50 + (int)(done * 12 / size) : 50;
-                            if (p > 62) p = 62; // 解压占 50%-62%，给后续组装与落位留段
+                            int p = size > 0 ? Constants.ProgressDiffExtractStart + (int)(done * 12 / size) : Constants.ProgressDiffExtractStart;
+                            if (p > Constants.ProgressDiffExtractEnd) p = Constants.ProgressDiffExtractEnd; // 解压占 50%-62%，给后续组装与落位留段
                             if (p == lastExtractPercent) return;
                             lastExtractPercent = p;
                             Report("updating", p, Lang.T("extracting"), false);
@@ -225,7 +225,7 @@ namespace Brabelio.Updater
                         FailAndExit("extract", "diff 包解压失败: " + ex.Message);
                         return;
                     }
-                    Report("updating", 62, Lang.T("extracting"), false);
+                    Report("updating", Constants.ProgressDiffExtractEnd, Lang.T("extracting"), false);
                     extractDir = Path.Combine(_stagingDir, "app-" + ReadyInfo.NowMs());
                     try
                     {
@@ -237,7 +237,7 @@ namespace Brabelio.Updater
                         FailAndExit("assemble", "增量组装失败，已恢复原版本。\n错误信息：" + ex.Message);
                         return;
                     }
-                    Report("updating", 75, "正在组装增量更新包", false);
+                    Report("updating", Constants.ProgressDiffAssembleEnd, "正在组装增量更新包", false);
                     _log.Ok("diff 组装完成 → " + extractDir);
                 }
                 else
@@ -245,13 +245,13 @@ namespace Brabelio.Updater
                     _phase = UpdatePhase.Extracting;
 
                     // ===== 步骤 5：解压到 staging/app-<ts>（.7z 包走本机 7za）=====
-                    if (_task.Size > 0 && ShellFs.GetFreeBytes(_stagingDir) < (long)(_task.Size * 2.5))
+                    if (_task.Size > 0 && ShellFs.GetFreeBytes(_stagingDir) < (long)(_task.Size * Constants.ExtractDiskFactor))
                     {
                         FailAndExit("disk", Lang.T("insufficientDisk"));
                         return;
                     }
                     extractDir = Path.Combine(_stagingDir, "app-" + ReadyInfo.NowMs());
-                    Report("updating", 62, Lang.T("extracting"), false);
+                    Report("updating", Constants.ProgressExtractStart, Lang.T("extracting"), false);
                     try
                     {
                         int lastExtractPercent = -1;
@@ -259,8 +259,8 @@ namespace Brabelio.Updater
                         {
                             SevenZip.Extract(ResolveSevenZipPath(), dlTarget, extractDir, (p) =>
                             {
-                                int q = 62 + p * 13 / 100;
-                                if (q > 75) q = 75;
+                                int q = Constants.ProgressExtractStart + p * 13 / 100;
+                                if (q > Constants.ProgressExtractEnd) q = Constants.ProgressExtractEnd;
                                 if (q == lastExtractPercent) return;
                                 lastExtractPercent = q;
                                 Report("updating", q, Lang.T("extracting"), false);
@@ -270,8 +270,8 @@ namespace Brabelio.Updater
                         {
                             ZipExtractor.Extract(dlTarget, extractDir, (done, size) =>
                             {
-                                int p = size > 0 ? 62 + (int)(done * 13 / size) : 62;
-                                if (p > 75) p = 75; // 解压占 62%-75%，给替换与收尾留段
+                                int p = size > 0 ? Constants.ProgressExtractStart + (int)(done * 13 / size) : Constants.ProgressExtractStart;
+                                if (p > Constants.ProgressExtractEnd) p = Constants.ProgressExtractEnd; // 解压占 62%-75%，给替换与收尾留段
                                 if (p == lastExtractPercent) return;
                                 lastExtractPercent = p;
                                 Report("updating", p, Lang.T("extracting"), false);
@@ -283,7 +283,7 @@ namespace Brabelio.Updater
                         FailAndExit("extract", (FullUse7z ? "更新包(7z)解压失败: " : "更新包解压失败: ") + ex.Message);
                         return;
                     }
-                    Report("updating", 75, Lang.T("extracting"), false);
+                    Report("updating", Constants.ProgressExtractEnd, Lang.T("extracting"), false);
                     _log.Log("解压完成 → " + extractDir);
                 }
             }
@@ -329,8 +329,8 @@ namespace Brabelio.Updater
             {
                 DiffStep stp = _task.Steps[i];
                 _log.Log("—— 第 " + (i + 1) + "/" + n + " 跳：base=" + baseDir + " → target=" + stp.TargetVersion + " ——");
-                string dlTarget = Path.Combine(_stagingDir, "download-diff.zip." + i);
-                string dlPart = Path.Combine(_stagingDir, "download-diff.zip.part." + i);
+                string dlTarget = Path.Combine(_stagingDir, Constants.DownloadDiffName + "." + i);
+                string dlPart = Path.Combine(_stagingDir, Constants.DownloadDiffPartName + "." + i);
                 // 每跳下载区间占总进度 0-50%（与单跳 diff 一致）
                 long total = 0;
                 int lastPercent = -1;
@@ -339,7 +339,7 @@ namespace Brabelio.Updater
                     (received, size) =>
                     {
                         if (size > 0) total = size;
-                        int p = total > 0 ? (int)(received * 50 / total) : 0;
+                        int p = total > 0 ? (int)(received * Constants.ProgressDiffDownloadMax / total) : 0;
                         if (p == lastPercent) return;
                         lastPercent = p;
                         if (p < progressFloor) p = progressFloor; // 跨跳不回退
@@ -363,15 +363,15 @@ namespace Brabelio.Updater
                 }
 
                 // 解压本跳 diff 包 → 组装到本跳目录 → 作下一跳 base
-                string diffUnz = Path.Combine(_stagingDir, "diff-" + ReadyInfo.NowMs());
+                string diffUnz = Path.Combine(_stagingDir, Constants.DiffUnpackDirPrefix + "-" + ReadyInfo.NowMs());
                 _phase = UpdatePhase.Extracting;
                 try
                 {
                     int lastExtractPercent = -1;
                     ZipExtractor.Extract(dlTarget, diffUnz, (done, size) =>
                     {
-                        int p = size > 0 ? 50 + (int)(done * 12 / size) : 50;
-                        if (p > 62) p = 62;
+                        int p = size > 0 ? Constants.ProgressDiffExtractStart + (int)(done * 12 / size) : Constants.ProgressDiffExtractStart;
+                        if (p > Constants.ProgressDiffExtractEnd) p = Constants.ProgressDiffExtractEnd;
                         if (p == lastExtractPercent) return;
                         lastExtractPercent = p;
                         if (p < progressFloor) p = progressFloor;
@@ -398,8 +398,8 @@ namespace Brabelio.Updater
                     FailAndExit("assemble", "增量链第 " + (i + 1) + " 跳组装失败，已恢复原版本。\n错误信息：" + ex.Message);
                     return null;
                 }
-                Report("updating", 75, "正在组装增量更新包", false);
-                progressFloor = Math.Max(progressFloor, 75);
+                Report("updating", Constants.ProgressDiffAssembleEnd, "正在组装增量更新包", false);
+                progressFloor = Math.Max(progressFloor, Constants.ProgressDiffAssembleEnd);
                 _log.Ok("第 " + (i + 1) + " 跳组装完成 → " + appDir + "（目标 " + stp.TargetVersion + "）");
                 // 下一跳的 base：本跳刚组装的目录，整条链不再回头读原安装目录
                 baseDir = appDir;
@@ -430,7 +430,7 @@ namespace Brabelio.Updater
         private void AssembleFromDiff(string diffDir, string appDir, string baseDir)
         {
             _log.Log("diff 组装开始: base=" + baseDir + " app=" + appDir + " diffDir=" + diffDir);
-            string diffJson = Path.Combine(diffDir, "diff.json");
+            string diffJson = Path.Combine(diffDir, Constants.DiffInfoFile);
             Dictionary<string, object> sum = JsonUtil.ParseObject(File.ReadAllText(diffJson, System.Text.Encoding.UTF8));
             if (sum == null) throw new Exception("diff.json 缺失或损坏: " + diffJson);
             Dictionary<string, object> add = JsonUtil.GetObject(sum, "add");
@@ -443,10 +443,10 @@ namespace Brabelio.Updater
             // 1) 拷贝当前版整棵树
             string copyErr = ShellFs.CopyDirRecursive(baseDir, appDir, _stagingDir);
             if (copyErr != null) throw new Exception("组装：拷贝基底目录失败 " + copyErr);
-            string preNew = Path.Combine(appDir, ".new.exe");
+            string preNew = Path.Combine(appDir, Constants.NewExeName);
             if (File.Exists(preNew)) { try { File.Delete(preNew); } catch { } }
 
-            string filesDir = Path.Combine(diffDir, "files");
+            string filesDir = Path.Combine(diffDir, Constants.DiffFilesSubDir);
             // 2) 删旧剔废文件（发布者清单，不做 mirror）
             if (delete != null)
             {
@@ -525,7 +525,7 @@ namespace Brabelio.Updater
 
         private void VerifyCritical(string diffDir, string appDir)
         {
-            string crit = Path.Combine(diffDir, "critical.json");
+            string crit = Path.Combine(diffDir, Constants.CriticalFile);
             if (!File.Exists(crit)) { _log.Warn("critical.json 缺失，关键文件抽验已跳过"); return; }
             Dictionary<string, object> c = JsonUtil.ParseObject(File.ReadAllText(crit, System.Text.Encoding.UTF8));
             Dictionary<string, object> files = JsonUtil.GetObject(c, "files");
@@ -555,21 +555,21 @@ namespace Brabelio.Updater
                 long oldContentSize = ShellFs.DirSize(_installDir);
                 long freeInst = ShellFs.GetFreeBytes(_installDir);
                 long freeStg = ShellFs.GetFreeBytes(_stagingDir);
-                if (freeInst < (long)(newContentSize * 1.2))
-                    throw new Exception(Lang.T("insufficientDisk") + "（安装目录所在磁盘需约 " + (((long)(newContentSize * 1.2)) / 1048576) + " MB）");
-                if (freeStg < (long)(oldContentSize * 1.2))
-                    throw new Exception(Lang.T("insufficientDisk") + "（staging 所在磁盘需约 " + (((long)(oldContentSize * 1.2)) / 1048576) + " MB）");
+                if (freeInst < (long)(newContentSize * Constants.CrossVolumeFactor))
+                    throw new Exception(Lang.T("insufficientDisk") + "（安装目录所在磁盘需约 " + (((long)(newContentSize * Constants.CrossVolumeFactor)) / 1048576) + " MB）");
+                if (freeStg < (long)(oldContentSize * Constants.CrossVolumeFactor))
+                    throw new Exception(Lang.T("insufficientDisk") + "（staging 所在磁盘需约 " + (((long)(oldContentSize * Constants.CrossVolumeFactor)) / 1048576) + " MB）");
                 _log.Log("跨卷替换预检通过: 新内容 " + (newContentSize / 1048576) + "MB → 安装卷, 旧内容 " + (oldContentSize / 1048576) + "MB → staging 卷");
             }
             Report("updating", 77, Lang.T("preparing"), false);
-            mainExe = string.IsNullOrEmpty(_task.MainExe) ? "brabelio.exe" : _task.MainExe;
+            mainExe = string.IsNullOrEmpty(_task.MainExe) ? Constants.MainAppExeNameFallback : _task.MainExe;
             string newExeName = JournalEngine.FindRootExe(appDir, Constants.AuxExeNames, true, mainExe);
             if (string.IsNullOrEmpty(newExeName)) throw new Exception("解压目录内未找到新版本主程序 exe: " + appDir);
 
             // journal 建立前先预置 .new.exe（失败时落位前再 copy 兜底）
             try
             {
-                File.Copy(Path.Combine(appDir, newExeName), Path.Combine(_installDir, ".new.exe"), true);
+                File.Copy(Path.Combine(appDir, newExeName), Path.Combine(_installDir, Constants.NewExeName), true);
                 _log.Log("已预置 .new.exe");
             }
             catch (Exception ex)
@@ -577,8 +577,8 @@ namespace Brabelio.Updater
                 _log.Warn("预置 .new.exe 失败（落位前自行 copy 兜底）: " + ex.Message);
             }
 
-            Report("updating", 80, Lang.T("preparing"), false);
-            _oldDir = Path.Combine(_stagingDir, ".old-" + ReadyInfo.NowMs());
+            Report("updating", Constants.ProgressReplaceStart, Lang.T("preparing"), false);
+            _oldDir = Path.Combine(_stagingDir, Constants.OldDirPrefix + "-" + ReadyInfo.NowMs());
             ShellFs.EnsureDir(_oldDir);
 
             // 读取版本号写入 journal
@@ -599,7 +599,7 @@ namespace Brabelio.Updater
             foreach (string p in Directory.GetFileSystemEntries(_installDir))
             {
                 string leaf = Path.GetFileName(p);
-                if (leaf == "update-staging" || leaf == ".update-staging" || leaf == ".new.exe" || leaf == "logs") continue;
+                if (leaf == Constants.StagingDirName || leaf == Constants.LegacyStagingDirName || leaf == Constants.NewExeName || leaf == Constants.LogsDirName) continue;
                 oldSnap.Add(leaf);
             }
             // 与新主程序同名的旧 exe 排在最后移出
@@ -608,7 +608,7 @@ namespace Brabelio.Updater
             foreach (string p in Directory.GetFileSystemEntries(appDir))
             {
                 string leaf = Path.GetFileName(p);
-                if (leaf == newExeName || leaf == "logs") continue;
+                if (leaf == newExeName || leaf == Constants.LogsDirName) continue;
                 newSnap.Add(leaf);
             }
             int stepTotal = oldSnap.Count + 1 + newSnap.Count; // +1 = 新 exe 落位
@@ -617,7 +617,7 @@ namespace Brabelio.Updater
             Action<string> tick = delegate(string text)
             {
                 stepDone++;
-                int p = stepTotal > 0 ? Math.Min(98, 80 + ((18 * stepDone) / stepTotal)) : 80;
+                int p = stepTotal > 0 ? Math.Min(Constants.ProgressReplaceEnd, Constants.ProgressReplaceStart + ((18 * stepDone) / stepTotal)) : Constants.ProgressReplaceStart;
                 Report("updating", p, text, false);
             };
 
@@ -631,7 +631,7 @@ namespace Brabelio.Updater
             _journal.Phase = "moving"; JournalEngine.PersistJournal(_stagingDir, _journal);
 
             // ② .new.exe 落位为主程序
-            string preNew = Path.Combine(_installDir, ".new.exe");
+            string preNew = Path.Combine(_installDir, Constants.NewExeName);
             if (!File.Exists(preNew))
             {
                 File.Copy(Path.Combine(appDir, newExeName), preNew, true);
@@ -665,7 +665,7 @@ namespace Brabelio.Updater
                 _log.Warn("拉起新版失败（用户可手动启动）: " + ex.Message);
             }
             JournalEngine.BestEffortSweep(_stagingDir, new List<string>(), _log);
-            Thread.Sleep(2000);
+            Thread.Sleep(Constants.DoneLingerMs);
             Environment.Exit(0);
         }
 
@@ -684,7 +684,7 @@ namespace Brabelio.Updater
             _phase = UpdatePhase.Failed;
             _allowClose = true;                       // 收口弹窗此刻可正常关闭
             if (ShowFailed != null) ShowFailed(message);
-            _closeSignal.Wait(60000);                 // 窗口 OnClosed 触发后立即退出；60s 兜底
+            _closeSignal.Wait(Constants.FailedWaitTimeoutMs);  // 窗口 OnClosed 触发后立即退出；60s 兜底
             Environment.Exit(1);
         }
 
@@ -693,7 +693,7 @@ namespace Brabelio.Updater
         {
             if (!_parentExited) { _log.Log("旧主进程仍在运行，无需拉回旧版"); return; }
             if (string.IsNullOrEmpty(_installDir)) return;
-            string mainExe = string.IsNullOrEmpty(_task.MainExe) ? "brabelio.exe" : _task.MainExe;
+            string mainExe = string.IsNullOrEmpty(_task.MainExe) ? Constants.MainAppExeNameFallback : _task.MainExe;
             string exe = JournalEngine.FindRootExe(_installDir, Constants.AuxExeNames, false, mainExe);
             if (string.IsNullOrEmpty(exe)) { _log.Warn("未在安装目录定位到旧版 exe（需用户手动启动）"); return; }
             bool ok = ProcessUtil.StartProcess(Path.Combine(_installDir, exe), new string[0], _installDir, true);
@@ -709,7 +709,7 @@ namespace Brabelio.Updater
                 rec["reason"] = reason ?? "";
                 rec["at"] = ReadyInfo.NowMs();
                 rec["version"] = version ?? "";
-                File.WriteAllText(Path.Combine(_stagingDir, "update-failed.json"), JsonUtil.Serialize(rec));
+                File.WriteAllText(Path.Combine(_stagingDir, Constants.FailedFile), JsonUtil.Serialize(rec));
             }
             catch { }
         }
