@@ -25,7 +25,7 @@ namespace Brabelio.Uninstall
         /// 读取注册表中的卸载信息（不要求管理员权限）
         public InstallInfo ReadInfo()
         {
-            return RegistryStore.ReadInstallInfo("com.brabelio.accelerator");
+            return RegistryStore.ReadInstallInfo(Constants.DefaultAppId);
         }
 
         /// 解析实际要删除的安装目录。
@@ -83,7 +83,7 @@ namespace Brabelio.Uninstall
             }
             catch { }
             // Used when ExePath is missing, does not end in .exe, or cannot be parsed.
-            return "brabelio.exe";
+            return Constants.MainAppExeNameFallback;
         }
 
         /// 是否正在运行可能影响卸载器的本产品进程
@@ -105,8 +105,8 @@ namespace Brabelio.Uninstall
             // install directory.
             string[] names = new string[] {
                 mainExeName,
-                "brabelio_updater.exe",
-                "brabelio_setup.exe"
+                Constants.UpdaterExeName,
+                Constants.SetupExeName
             };
             bool any = false;
             foreach (string img in names)
@@ -169,12 +169,12 @@ namespace Brabelio.Uninstall
                 Report(onProgress, 0);
 
                 // 1) 删除快捷方式
-                ShortcutHelper.RemoveDesktopShortcuts("归豆加速器");
-                ShortcutHelper.RemoveStartMenuShortcuts("归豆加速器");
+                ShortcutHelper.RemoveDesktopShortcuts(Constants.ProductName);
+                ShortcutHelper.RemoveStartMenuShortcuts(Constants.ProductName);
                 Report(onProgress, 5);
 
                 // 2) 删除卸载注册表项
-                RegistryStore.DeleteUninstallKey("com.brabelio.accelerator");   
+                RegistryStore.DeleteUninstallKey(Constants.DefaultAppId);   
                 Report(onProgress, 10);
 
                 // 3) 清理驱动（失败不影响卸载）
