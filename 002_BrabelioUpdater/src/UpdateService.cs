@@ -18,7 +18,7 @@ namespace Brabelio.Updater
         private bool _parentExited;
         private Journal _journal;
         private string _oldDir;
-        private bool FullUse7z;
+        private bool _fullUse7z;
 
         public Action ShowWindow;
         public Action<string, int, string, bool> SetState;
@@ -158,15 +158,15 @@ namespace Brabelio.Updater
                 }
                 else
                 {
-                    FullUse7z = (_task.Url ?? "").EndsWith(".7z", StringComparison.OrdinalIgnoreCase);
-                    dlTarget = Path.Combine(_stagingDir, FullUse7z ? Constants.Download7zName : Constants.DownloadZipName);
-                    dlPart = Path.Combine(_stagingDir, FullUse7z ? Constants.Download7zPartName : Constants.DownloadPartName);
+                    _fullUse7z = (_task.Url ?? "").EndsWith(".7z", StringComparison.OrdinalIgnoreCase);
+                    dlTarget = Path.Combine(_stagingDir, _fullUse7z ? Constants.Download7zName : Constants.DownloadZipName);
+                    dlPart = Path.Combine(_stagingDir, _fullUse7z ? Constants.Download7zPartName : Constants.DownloadPartName);
                     dlUrl = _task.Url;
                     dlMd5 = _task.Md5;
                     dlSize = _task.Size;
                     dlMax = Constants.ProgressDownloadMax;
                 }
-                if (FullUse7z && !File.Exists(ResolveSevenZipPath()))
+                if (_fullUse7z && !File.Exists(ResolveSevenZipPath()))
                 {
                     FailAndExit("download", Lang.T("sevenZipMissing"));
                     return;
@@ -255,7 +255,7 @@ namespace Brabelio.Updater
                     try
                     {
                         int lastExtractPercent = -1;
-                        if (FullUse7z)
+                        if (_fullUse7z)
                         {
                             SevenZip.Extract(ResolveSevenZipPath(), dlTarget, extractDir, (p) =>
                             {
@@ -280,7 +280,7 @@ namespace Brabelio.Updater
                     }
                     catch (Exception ex)
                     {
-                        FailAndExit("extract", (FullUse7z ? "更新包(7z)解压失败: " : "更新包解压失败: ") + ex.Message);
+                        FailAndExit("extract", (_fullUse7z ? "更新包(7z)解压失败: " : "更新包解压失败: ") + ex.Message);
                         return;
                     }
                     Report("updating", Constants.ProgressExtractEnd, Lang.T("extracting"), false);
