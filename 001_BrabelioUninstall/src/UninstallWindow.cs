@@ -247,9 +247,9 @@ namespace Brabelio.Uninstall
             box.VerticalAlignment = System.Windows.VerticalAlignment.Top;
             box.Margin = new Thickness(0, 200, 0, 0);
 
-            TextBlock icon = UiKit.Text(Lang.T("uninstallFailed"), 26, UiKit.BrushError, FontWeights.Bold);
-            icon.HorizontalAlignment = System.Windows.HorizontalAlignment.Center;
-            box.Children.Add(icon);
+            TextBlock title = UiKit.Text(Lang.T("uninstallFailed"), 26, UiKit.BrushError, FontWeights.Bold);
+            title.HorizontalAlignment = System.Windows.HorizontalAlignment.Center;
+            box.Children.Add(title);
 
             TextBlock msg = UiKit.Text(message ?? "", 12, UiKit.BrushErrorDim);
             msg.TextWrapping = TextWrapping.Wrap;
