@@ -343,7 +343,7 @@ namespace Brabelio.Updater
             {
                 Width = width, Height = height,
                 CornerRadius = new CornerRadius(height / 2),
-                Background = UiKit.BrushPrimaryGradientV2
+                Background = UiKit.BrushAccentGradient
             };
             var txt = UiKit.Text(label, 14, UiKit.BrushBlack, System.Windows.FontWeights.Medium);
             txt.HorizontalAlignment = HorizontalAlignment.Center;

@@ -77,14 +77,14 @@ namespace Brabelio.Common.Ui
         public static readonly SolidColorBrush BrushError = Freeze(new SolidColorBrush(ColorError));
         public static readonly SolidColorBrush BrushBlack = Freeze(new SolidColorBrush(Colors.Black));
 
-        // v2 设计补充笔刷
+        // 设计补充笔刷
         public static readonly Color ColorDialogBg = FromHex("#212934");
         public static readonly Color ColorDialogBorder = FromHex("#505761");
         public static readonly Color ColorErrorSoft = FromHex("#ff8f8f");
         public static readonly SolidColorBrush BrushDialogBg = Freeze(new SolidColorBrush(ColorDialogBg));
         public static readonly SolidColorBrush BrushDialogBorder = Freeze(new SolidColorBrush(ColorDialogBorder));
         public static readonly SolidColorBrush BrushErrorSoft = Freeze(new SolidColorBrush(ColorErrorSoft));
-        public static readonly LinearGradientBrush BrushPrimaryGradientV2 = FreezeGradient(
+        public static readonly LinearGradientBrush BrushAccentGradient = FreezeGradient(
             new GradientStop(FromHex("#1beaf2"), 0.0),
             new GradientStop(FromHex("#16d0f4"), 1.0));
         public static readonly SolidColorBrush BrushTrackSolid = Freeze(new SolidColorBrush(FromHex("#4C5069")));
