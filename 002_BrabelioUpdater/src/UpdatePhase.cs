@@ -1,17 +1,17 @@
 namespace Brabelio.Updater
 {
-    /// <summary>アップデーターの進行段階。UI 表示（色・装飾）に使う</summary>
+    /// <summary>更新器的进行阶段，供界面显示（颜色、装饰）使用</summary>
     public enum UpdatePhase
     {
         /// <summary>
         /// Members are declared in the order the update runs; Done and Failed are the final stages.
         /// </summary>
-        Init,           // 起動直後
-        Waiting,        // 親プロセス終了待ち
-        Downloading,    // ZIP ダウンロード中
-        Extracting,     // ZIP 展開中
-        Replacing,      // ファイル置換中
-        Done,           // 完了
-        Failed,         // エラー
+        Init,           // 刚启动
+        Waiting,        // 等待父进程退出
+        Downloading,    // ZIP 下载中
+        Extracting,     // ZIP 解压中
+        Replacing,      // 文件替换中
+        Done,           // 完成
+        Failed,         // 出错
     }
 }

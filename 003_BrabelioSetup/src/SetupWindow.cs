@@ -7,10 +7,8 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using Point = System.Windows.Point;
 using Path = System.Windows.Shapes.Path;
-using ListBox = System.Windows.Controls.ListBox;
 using WpfApp = System.Windows.Application;
 using FolderDialog = System.Windows.Forms.FolderBrowserDialog;
-using DialogResult = System.Windows.Forms.DialogResult;
 using Brabelio.Common;
 using Brabelio.Common.Ui;
 

@@ -64,7 +64,7 @@ namespace Brabelio.Common.Ui
             // a new dialog.
             _confirmButton.Click += (s, e) => { Visibility = Visibility.Collapsed; if (Confirmed != null) Confirmed(); };
 
-            _cancelButton = new GhostButton("", 30, 104) { };
+            _cancelButton = new GhostButton("", 30, 104);
             _cancelButton.Click += (s, e) => { Visibility = Visibility.Collapsed; if (Cancelled != null) Cancelled(); };
 
             StackPanel btnRow = new StackPanel
